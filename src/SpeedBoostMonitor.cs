@@ -1189,8 +1189,9 @@ namespace TrayIconApp
 
         /// <summary>
         /// This removes characters that are not hex digits as the user types. Removing a character
-        /// makes TextChanged fire again, and the nested call rescans the updated text. This lets a
-        /// pasted string with several bad characters be cleaned, for example "1x2y" becomes "12".
+        /// makes TextChanged fire again, and the nested call rescans the updated text, so this call
+        /// stops at its first removal. This lets a pasted string with several bad characters be
+        /// cleaned, for example "1x2y" becomes "12".
         /// </summary>
         private void ValidateHexTextBox(TextBox tb)
         {
@@ -1206,6 +1207,7 @@ namespace TrayIconApp
                     {
                         tb.Text = tb.Text.Remove(i, 1);
                         tb.SelectionStart = i;
+                        break;
                     }
                 }
             }
