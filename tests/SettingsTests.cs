@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using TrayIconApp;
 using Xunit;
 using static SpeedBoostMonitorTests.TestBench;
@@ -30,6 +31,33 @@ namespace SpeedBoostMonitorTests
 
                 bench.Get<Button>("button4").PerformClick();
                 Assert.False(bench.Form.Visible);
+            }
+        }
+
+        [Fact]
+        public void ApplyRegistersAndUnregistersRunAtStartupWhenTheBoxChanged()
+        {
+            using (TestBench bench = new TestBench(Options("Manual", "NoDriverFix"), ""))
+            {
+                bench.Start();
+                bench.Set("windowsXP", true);
+                bench.Call("OptionsItem_Click", null, EventArgs.Empty);
+                bench.Get<CheckBox>("SBStartupCheckBox1").Checked = true;
+                bench.Get<Button>("button2").PerformClick();
+
+                using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
+                {
+                    Assert.Equal(Application.ExecutablePath, run.GetValue("SpeedBoostMonitor"));
+                }
+
+                bench.Call("OptionsItem_Click", null, EventArgs.Empty);
+                bench.Get<CheckBox>("SBStartupCheckBox1").Checked = false;
+                bench.Get<Button>("button2").PerformClick();
+
+                using (RegistryKey run = Registry.CurrentUser.OpenSubKey(RunKey))
+                {
+                    Assert.Null(run.GetValue("SpeedBoostMonitor"));
+                }
             }
         }
 

@@ -4,13 +4,15 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using TrayIconApp;
 
 namespace SpeedBoostMonitorTests
 {
     /// <summary>
     /// One test's device tree (read by the stand-ins in stubs/) and options file, and the form made
-    /// as Program makes it. KMDF 1.9 is put in place first, so that no restart prompt can open.
+    /// as Program makes it. KMDF 1.9 is put in place first, so that no restart prompt can open, and
+    /// the per-user Run key, present on every Windows.
     /// </summary>
     public class TestBench : IDisposable
     {
@@ -19,6 +21,7 @@ namespace SpeedBoostMonitorTests
         public const string Bridge2 = "USB\\VID_0451&PID_9261\\A2";
         public const string Disk2 = "USBSTOR\\DISK&VEN_TI&PROD_TWO\\A2&0";
         public static readonly string DriversFolder = Environment.SystemDirectory + "\\drivers";
+        public const string RunKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
 
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "sbm-" + Guid.NewGuid().ToString("N"));
         public SpeedBoostMonitor Form;
@@ -28,6 +31,12 @@ namespace SpeedBoostMonitorTests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "sbm-registry-" + Guid.NewGuid().ToString("N")));
             Directory.CreateDirectory(DriversFolder);
             DummyInstall.Program.Main();
+
+            // Under Mono HKCU stays in the user's home between runs: a value of an earlier run goes.
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(RunKey))
+            {
+                run.DeleteValue("SpeedBoostMonitor", false);
+            }
 
             // The program copies the driver files from its application folder, which for the tests
             // is the test host's.
@@ -93,6 +102,11 @@ namespace SpeedBoostMonitorTests
         public T Get<T>(string field)
         {
             return (T)typeof(SpeedBoostMonitor).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+        }
+
+        public void Set(string field, object value)
+        {
+            typeof(SpeedBoostMonitor).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, value);
         }
 
         public void Call(string method, params object[] arguments)

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows.Forms;
 using TrayIconApp;
 using Xunit;
 using static SpeedBoostMonitorTests.TestBench;
@@ -33,6 +34,21 @@ namespace SpeedBoostMonitorTests
                 bench.Start();
 
                 Assert.Equal(new[] { "[x] Disk One", "   - / [/]", "-", "Disk Two", "-", "Settings...", "-", "Close" }, bench.Menu());
+            }
+        }
+
+        [Fact]
+        public void CloseHidesTheTrayIconAndDisposesTheForm()
+        {
+            using (TestBench bench = new TestBench(Options("Manual", "NoDriverFix"), ""))
+            {
+                bench.Start();
+                NotifyIcon icon = bench.Get<NotifyIcon>("notifyIcon1");
+
+                bench.MenuItem("Close").PerformClick();
+
+                Assert.False(icon.Visible);
+                Assert.True(bench.Form.IsDisposed);
             }
         }
     }
