@@ -99,11 +99,15 @@ namespace TrayIconApp
 
                     int devInfoSize = Marshal.SizeOf(devInfoData);
                     IntPtr unmanagedDevInfoData = Marshal.AllocHGlobal(devInfoSize);
+                    Marshal.StructureToPtr(devInfoData, unmanagedDevInfoData, false);
 
                     if (DeviceAccess.SetupDiSetClassInstallParams(devInfoSet, unmanagedDevInfoData, propChangeParamsPtr, Marshal.SizeOf(typeof(DeviceAccess.SP_PROPCHANGE_PARAMS))) == true)
                     {
                         DeviceAccess.SetupDiCallClassInstaller(DeviceAccess.DIF_PROPERTYCHANGE, devInfoSet, unmanagedDevInfoData);
                     }
+
+                    Marshal.FreeHGlobal(propChangeParamsPtr);
+                    Marshal.FreeHGlobal(unmanagedDevInfoData);
 
                     // Enable the device again.
                     propChangeParams.ClassInstallHeader.cbSize = Marshal.SizeOf(typeof(DeviceAccess.SP_CLASSINSTALL_HEADER));
@@ -139,6 +143,9 @@ namespace TrayIconApp
 
                 bool status2 = DeviceAccess.SetupDiCallClassInstaller(DeviceAccess.DIF_PROPERTYCHANGE, devInfoSet, unmanagedDevInfoData1);
 
+                Marshal.FreeHGlobal(propChangeParamsPtr1);
+                Marshal.FreeHGlobal(unmanagedDevInfoData1);
+
                 // Either call failing counts as a failed state change.
                 if (!(status1 && status2))
                 {
@@ -156,6 +163,10 @@ namespace TrayIconApp
         private void CheckDriversInstallation()
         {
             bool PreReqStatus = true;
+
+            // FillMenu rebuilds the form's list after each install, and a restarted disk may not
+            // be back yet, so both passes below work on this copy of the list.
+            List<SpeedBoostDevice> SpeedBoostDevices = new List<SpeedBoostDevice>(this.SpeedBoostDevices);
 
             if (Program.EnableDriverFix)
             {
@@ -216,10 +227,7 @@ namespace TrayIconApp
                                     EnableDisableDevice(SpeedBoostDevices[i].device.DeviceInfoSet, SpeedBoostDevices[i].device._DevInfoData, true);
                                     EnableDisableDevice(SpeedBoostDevices[i].device._deviceInfoSetParent, SpeedBoostDevices[i].device._ParentInfoData, true);
 
-                                    // FillMenu clears and refills SpeedBoostDevices, so the list
-                                    // being iterated with index i is rebuilt here. The item at i
-                                    // after this call may be a different device, or the index may
-                                    // now be past the end of the list.
+                                    // FillMenu refills the form's list, not the copy iterated here.
                                     FillMenu();
 
                                     notifyIcon1.ShowBalloonTip(2500, "SpeedBoost Driver Installation Succeeded", SpeedBoostDevices[i].device.FriendlyName + " is now ready for use.", ToolTipIcon.Info);
@@ -534,14 +542,14 @@ namespace TrayIconApp
                     File.Copy(srcTilSysFile, tilFilterDriver);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                throw e;
+                return false;
             }
             return true;
         }
 
-        //Verify if the WDF Coinstaller v1.9 is installed
+        //Verify if the WDF Coinstaller v1.9, or a newer 1.x, is installed
         private bool CheckWDFCoinstVersion()
         {
             bool wdfCoinst = false;
@@ -559,7 +567,7 @@ namespace TrayIconApp
                 minorPart = fileInfo.ProductMinorPart;
             }
 
-            if ((rKeyWdf != null) && (majorPart == 0x01) && (minorPart == 0x09))
+            if ((rKeyWdf != null) && (majorPart == 0x01) && (minorPart >= 0x09))
             {
                 wdfCoinst = true;
             }
@@ -1380,8 +1388,8 @@ namespace TrayIconApp
                 RegistryKey rKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
 
                 // RunStartupCheckBox holds the checkbox state from when the settings window was
-                // opened. Only a change since then registers or unregisters startup, so pressing
-                // Apply again with no change does nothing.
+                // opened or Apply was last pressed. Only a change since then registers or
+                // unregisters startup, so pressing Apply again with no change does nothing.
                 if (SBStartupCheckBox1.Checked && !RunStartupCheckBox)
                 {
                     rKey.SetValue("SpeedBoostMonitor", Application.ExecutablePath.ToString());            
@@ -1410,6 +1418,8 @@ namespace TrayIconApp
                     }
                 }
             }            
+
+            RunStartupCheckBox = SBStartupCheckBox1.Checked;
         }
 
         /// <summary>

@@ -21,6 +21,30 @@ namespace SpeedBoostMonitorTests
         }
 
         [Fact]
+        public void AutomaticInstallGoesOnWhenARestartedDiskIsNotBackYet()
+        {
+            using (TestBench bench = new TestBench(Options("Automatic", "NoDriverFix"), Bridge(Bridge1) + Disk(Disk1, Bridge1, "Disk One", 1) + Bridge(Bridge2) + Disk(Disk2, Bridge2, "Disk Two", 2)))
+            using (Timer timer = new Timer { Interval = 1 })
+            {
+                // Ticks run while FillMenu pumps messages: in the one after Disk One's restart,
+                // Disk One is not back yet.
+                timer.Tick += (sender, e) =>
+                {
+                    if (bench.Value(Disk1, "UpperFilters") == "PartMgr,tiufilter")
+                    {
+                        timer.Stop();
+                        bench.Tree = bench.Tree.Replace("PartMgr,tiufilter\nLowerFilters=\nEnabled=1\nPresent=1", "PartMgr,tiufilter\nLowerFilters=\nEnabled=1\nPresent=0");
+                    }
+                };
+                timer.Start();
+                bench.Start();
+
+                Assert.Equal("PartMgr,tiufilter", bench.Value(Disk2, "UpperFilters"));
+                Assert.Equal(new[] { "[x] Disk Two", "-", "Settings...", "-", "Close" }, bench.Menu());
+            }
+        }
+
+        [Fact]
         public void DriverFixGivesANewDiskOnAFilteredBridgeItsUpperFilter()
         {
             using (TestBench bench = new TestBench(Options("Manual", "DriverFix"), Bridge(Bridge1, "tilfilter") + Disk(Disk1, Bridge1, "Disk One", 1) + Bridge(Bridge2) + Disk(Disk2, Bridge2, "Disk Two", 2)))

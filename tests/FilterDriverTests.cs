@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 using static SpeedBoostMonitorTests.TestBench;
@@ -68,6 +69,48 @@ namespace SpeedBoostMonitorTests
                 Assert.Null(Registry.LocalMachine.OpenSubKey(Services + "tiufilter"));
                 Assert.False(File.Exists(DriversFolder + "\\tiufilter.sys"));
                 Assert.Equal("[x] Disk One", bench.Menu()[0]);
+            }
+        }
+
+        [Fact]
+        public void AMissingDriverFileFailsThePrerequisitesWithoutInstalling()
+        {
+            RemovePrerequisites();
+            string source = Path.Combine(Application.StartupPath, "tiufilter.sys");
+            File.Move(source, source + ".away");
+            try
+            {
+                using (TestBench bench = new TestBench(Options("Manual", "NoDriverFix"), Bridge(Bridge1) + Disk(Disk1, Bridge1, "Disk One", 1)))
+                {
+                    bench.Start();
+                    bench.MenuItem("Disk One").PerformClick();
+
+                    Assert.Equal("PartMgr", bench.Value(Disk1, "UpperFilters"));
+                    Assert.Equal("Disk One", bench.Menu()[0]);
+                }
+            }
+            finally
+            {
+                File.Move(source + ".away", source);
+            }
+        }
+
+        [Fact]
+        public void ANewerKmdfCountsAsInstalled()
+        {
+            using (TestBench bench = new TestBench(Options("Manual", "NoDriverFix"), ""))
+            {
+                bench.Start();
+                // The test assembly's product version is 1.11 (see its project file).
+                File.Copy(typeof(TestBench).Assembly.Location, DriversFolder + "\\wdf01000.sys", true);
+                try
+                {
+                    Assert.True((bool)bench.Call("CheckWDFCoinstVersion"));
+                }
+                finally
+                {
+                    DummyInstall.Program.Main();
+                }
             }
         }
 

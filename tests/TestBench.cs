@@ -109,11 +109,11 @@ namespace SpeedBoostMonitorTests
             typeof(SpeedBoostMonitor).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Form, value);
         }
 
-        public void Call(string method, params object[] arguments)
+        public object Call(string method, params object[] arguments)
         {
             try
             {
-                typeof(SpeedBoostMonitor).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, arguments);
+                return typeof(SpeedBoostMonitor).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Form, arguments);
             }
             catch (TargetInvocationException e)
             {
