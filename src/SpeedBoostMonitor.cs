@@ -530,14 +530,12 @@ namespace TrayIconApp
 
             try
             {
-                bool flag = File.Exists(tiuFilterDriver);
-                if (!flag)
+                if (!File.Exists(tiuFilterDriver))
                 {
                     File.Copy(srcTiuSysFile, tiuFilterDriver);
                 }
 
-                flag = File.Exists(tilFilterDriver);
-                if (!flag)
+                if (!File.Exists(tilFilterDriver))
                 {
                     File.Copy(srcTilSysFile, tilFilterDriver);
                 }
@@ -559,8 +557,7 @@ namespace TrayIconApp
             int majorPart = 0;
             int minorPart = 0;
 
-            bool flag = File.Exists(driverSysFile);
-            if (flag)
+            if (File.Exists(driverSysFile))
             {
                 fileInfo = FileVersionInfo.GetVersionInfo(driverSysFile);
                 majorPart = fileInfo.ProductMajorPart;
@@ -1392,7 +1389,7 @@ namespace TrayIconApp
                 // unregisters startup, so pressing Apply again with no change does nothing.
                 if (SBStartupCheckBox1.Checked && !RunStartupCheckBox)
                 {
-                    rKey.SetValue("SpeedBoostMonitor", Application.ExecutablePath.ToString());            
+                    rKey.SetValue("SpeedBoostMonitor", Application.ExecutablePath);            
                 }
                 else
                 {
