@@ -1279,9 +1279,9 @@ namespace TrayIconApp
                     // For WM_DEVICECHANGE, wParam carries the DBT event code. Only arrival and
                     // remove-complete cause a rescan. Every message is still passed to
                     // base.WndProc.
-                    var devType = (DeviceEvent)(m.WParam.ToInt32());
+                    var deviceEvent = (DeviceEvent)(m.WParam.ToInt32());
 
-                    switch (devType)
+                    switch (deviceEvent)
                     {
                         case DeviceEvent.Arrival:
 
