@@ -26,14 +26,14 @@ namespace SpeedBoostMonitorTests
             using (TestBench bench = new TestBench(Options("Automatic", "NoDriverFix"), Bridge(Bridge1) + Disk(Disk1, Bridge1, "Disk One", 1) + Bridge(Bridge2) + Disk(Disk2, Bridge2, "Disk Two", 2)))
             using (Timer timer = new Timer { Interval = 1 })
             {
-                // Ticks run while FillMenu pumps messages: in the one after Disk One's restart,
-                // Disk One is not back yet.
+                // Ticks run while FillMenu pumps messages: in the first one after Disk One's restart,
+                // Disk One alone is not back yet, even if Disk Two is installed by then.
                 timer.Tick += (sender, e) =>
                 {
                     if (bench.Value(Disk1, "UpperFilters") == "PartMgr,tiufilter")
                     {
                         timer.Stop();
-                        bench.Tree = bench.Tree.Replace("PartMgr,tiufilter\nLowerFilters=\nEnabled=1\nPresent=1", "PartMgr,tiufilter\nLowerFilters=\nEnabled=1\nPresent=0");
+                        bench.Tree = bench.Tree.Replace("DiskNumber=1\nUpperFilters=PartMgr,tiufilter\nLowerFilters=\nEnabled=1\nPresent=1", "DiskNumber=1\nUpperFilters=PartMgr,tiufilter\nLowerFilters=\nEnabled=1\nPresent=0");
                     }
                 };
                 timer.Start();
